@@ -110,13 +110,18 @@ namespace Configuration
             var version = Environment.OSVersion.Version;
             // True only for major version 6 with minor 0 or 1; later 6.x and 10.x count as new.
             isOldOs = version.Major == 6 && version.Minor < 2;
+            cbAuthenticationMethod.Items.Clear();
+            foreach (string credentialType in credentialTypes)
+            {
+                cbAuthenticationMethod.Items.Add(new ComboBoxItem { Content = credentialType });
+            }
             if (isOldOs) {
                 lTLS12.IsEnabled = false;
                 cbTLS12.IsEnabled = false;
                 lTLS11.IsEnabled = false;
                 cbTLS11.IsEnabled = false;
-                // Items are strings added below, not ComboBoxItem, so on the first Load this loop
-                // finds none and a cast here would throw on a reload.
+                // The items are filled above as ComboBoxItem, so PINpad can be disabled here on
+                // every Load.
                 foreach (ComboBoxItem item in cbAuthenticationMethod.Items) {
                     if (item.Content.ToString().ToLower() == "pinpad") {
                         item.IsEnabled = false;
@@ -124,21 +129,16 @@ namespace Configuration
                 }
             }
 
-            txtSwivelIP.Text = settings.SwivelIP;
-            txtSwivelPort.Text = settings.SwivelPort;
-            txtSwivelContext.Text = settings.SwivelContext;
-            txtSwivelSecret.Password = settings.SwivelSecret;
-            txtSwivelSSOPort.Text = settings.SwivelSSOPort;
-            txtSwivelSSOContext.Text = settings.SwivelSSOContext;
-            cbSwivelSSL.IsChecked = settings.SwivelSSL;
-            cbSwivelAcceptSelfSignedCerts.IsChecked = settings.SwivelAllowSelfCert;
+            txtSwivelIP.Text = settings.RennenoIP;
+            txtSwivelPort.Text = settings.RennenoPort;
+            txtSwivelContext.Text = settings.RennenoContext;
+            txtSwivelSecret.Password = settings.RennenoSecret;
+            txtSwivelSSOPort.Text = settings.RennenoSSOPort;
+            txtSwivelSSOContext.Text = settings.RennenoSSOContext;
+            cbSwivelSSL.IsChecked = settings.RennenoSSL;
+            cbSwivelAcceptSelfSignedCerts.IsChecked = settings.RennenoAllowSelfCert;
             txtOneTouchTimeout.Text = settings.OneTouchTimeout;
             
-            cbAuthenticationMethod.Items.Clear();
-            foreach (string credentialType in credentialTypes)
-            {
-                cbAuthenticationMethod.Items.Add(credentialType);
-            }
             string credential = settings.SelectedCredential;
             switch (credential)
             {
@@ -228,17 +228,17 @@ namespace Configuration
 
                 switch (settings.DirectAccess)
                 {
-                    case LoginSettings.DirectAccessMode.Disabled:
+                    case LoginSettings.DirectAccessMode.Never:
                         cbAlwaysUseDA.SelectedIndex = 0;
                         // Null sender and args are passed; SetDirectAccessDelay only forwards them
                         // to SettingsChanged, which ignores them.
                         DisableDirectAccess(null, null);
                         break;
-                    case LoginSettings.DirectAccessMode.Enabled:
+                    case LoginSettings.DirectAccessMode.Always:
                         cbAlwaysUseDA.SelectedIndex = 1;
                         EnableDirectAccess(null, null);
                         break;
-                    case LoginSettings.DirectAccessMode.Managed:
+                    case LoginSettings.DirectAccessMode.AtInterval:
                         cbAlwaysUseDA.SelectedIndex = 2;
                         EnableDirectAccess(null, null);
                         // Minutes are shown in the largest unit that divides evenly: 2880 becomes
@@ -604,15 +604,15 @@ namespace Configuration
         {
             using (var settings = new LoginSettings())
             {
-                settings.SwivelIP = txtSwivelIP.Text;
-                settings.SwivelPort = txtSwivelPort.Text;
-                settings.SwivelContext = txtSwivelContext.Text;
-                settings.SwivelSSOPort = txtSwivelSSOPort.Text;
-                settings.SwivelSSOContext = txtSwivelSSOContext.Text;
-                settings.SwivelSecret = txtSwivelSecret.Password;
-                settings.SwivelSSL = cbSwivelSSL.IsChecked.Value;
+                settings.RennenoIP = txtSwivelIP.Text;
+                settings.RennenoPort = txtSwivelPort.Text;
+                settings.RennenoContext = txtSwivelContext.Text;
+                settings.RennenoSSOPort = txtSwivelSSOPort.Text;
+                settings.RennenoSSOContext = txtSwivelSSOContext.Text;
+                settings.RennenoSecret = txtSwivelSecret.Password;
+                settings.RennenoSSL = cbSwivelSSL.IsChecked.Value;
                 settings.SecurityProtocol = (int)protocol;
-                settings.SwivelAllowSelfCert = cbSwivelAcceptSelfSignedCerts.IsChecked.Value;
+                settings.RennenoAllowSelfCert = cbSwivelAcceptSelfSignedCerts.IsChecked.Value;
                 settings.OneTouchTimeout = txtOneTouchTimeout.Text;
 
                 // Maps each label back to the stored key that Load reads; any unmatched text is
@@ -687,19 +687,19 @@ namespace Configuration
                     }
                     var daMode = cbAlwaysUseDA.SelectedIndex;
                     // Index 2, and any other index such as -1 with no selection, is saved as
-                    // Managed.
+                    // AtInterval.
                     switch (daMode)
                     {
                         case 0:
-                            settings.DirectAccess = LoginSettings.DirectAccessMode.Disabled;
+                            settings.DirectAccess = LoginSettings.DirectAccessMode.Never;
                             settings.DirectAccessInterval = 0;
                             break;
                         case 1:
-                            settings.DirectAccess = LoginSettings.DirectAccessMode.Enabled;
+                            settings.DirectAccess = LoginSettings.DirectAccessMode.Always;
                             settings.DirectAccessInterval = 0;
                             break;
                         default:
-                            settings.DirectAccess = LoginSettings.DirectAccessMode.Managed;
+                            settings.DirectAccess = LoginSettings.DirectAccessMode.AtInterval;
                             int minutes;
                             // The delay is stored in minutes: 3 hours saves 180, 2 days saves
                             // 2880. Text that does not parse as an int saves 0.
@@ -722,9 +722,9 @@ namespace Configuration
 
                     // Update the DA service if it exists...
                     var daServer = DirectAccessService;
-                    // Disabled stops a running service; Enabled and Managed set it to start
+                    // Never stops a running service; Always and AtInterval set it to start
                     // automatically and start it if not running.
-                    if (settings.DirectAccess == LoginSettings.DirectAccessMode.Disabled)
+                    if (settings.DirectAccess == LoginSettings.DirectAccessMode.Never)
                     {
                         if (daServer.Status == ServiceControllerStatus.Running)
                         {

@@ -38,9 +38,6 @@ namespace com.cydalix.directaccessmanager
             // reachable.
             Microsoft.Win32.SystemEvents.SessionSwitch += new Microsoft.Win32.SessionSwitchEventHandler(this.SystemEventsSessionSwitch);
             OpenPipe();
-            // This blocks the constructor until a console line is read, so the caller's code after
-            // construction waits until then.
-            Console.ReadLine();
         }
 
         private void ClientThreadMethod()

@@ -69,7 +69,7 @@ namespace com.cydalix.directaccessmanager
 				logger.LogTrace("DirectAccessManagerService configuration started");
 
 				directAccessModeEnabled = (int)loginSettings.DirectAccess != 0;
-				if (loginSettings.DirectAccess == LoginSettings.DirectAccessMode.GROUP_RESTRICTION_ON)
+				if (loginSettings.DirectAccess == LoginSettings.DirectAccessMode.AtInterval)
 				{
 					int interval = loginSettings.DirectAccessInterval;
 					directAccessLoginInterval = interval;
