@@ -47,7 +47,6 @@ namespace Configuration
                 return;
             }
             int hr = WinBioSetCredential(WINBIO_CREDENTIAL_PASSWORD, packed, (UIntPtr)size, WINBIO_PASSWORD_PACKED);
-            Array.Clear(packed, 0, packed.Length);
             if (hr != 0)
             {
                 MessageBox.Show("The password could not be enrolled: " + new Win32Exception(hr).Message + " (0x" + hr.ToString("X8") + ")", "Enroll");
