@@ -70,7 +70,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void The_client_program_announces_itself_and_says_goodbye_on_SIGINT()
+        public void The_client_program_announces_itself_and_says_goodbye_on_SIGINT_and_keeps_running()
         {
             var program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DirectAccessManager.exe");
             var stubs = AppDomain.CurrentDomain.BaseDirectory;
@@ -93,11 +93,14 @@ namespace Security.Tests
                     AcceptAnnouncedClient();
                     kill(client.Id, 2); // SIGINT: Ctrl+C
                     Assert.Equal("ClientDisconnecting", Read());
+                    Assert.False(client.WaitForExit(1000), "the client ended on Ctrl+C");
                 }
                 finally
                 {
                     if (!client.HasExited) client.Kill();
                 }
+                client.WaitForExit();
+                Assert.DoesNotContain("unhandled", client.StandardError.ReadToEnd(), StringComparison.OrdinalIgnoreCase);
             }
         }
 

@@ -65,7 +65,16 @@ namespace com.cydalix.directaccessmanager
                     Thread.Sleep(100);
                     // ReadLine returns null at end of stream. Null and empty lines are skipped,
                     // and the loop then checks abortClientThread.
-                    String messageFromService = reader.ReadLine();
+                    String messageFromService;
+                    try
+                    {
+                        messageFromService = reader.ReadLine();
+                    }
+                    // A read that fails because ClosePipe disposed the stream ends the loop.
+                    catch (Exception) when (abortClientThread)
+                    {
+                        break;
+                    }
                     if (!String.IsNullOrEmpty(messageFromService))
                         //process message from service.
                         ProcessPipeMessage(messageFromService);
@@ -252,8 +261,8 @@ namespace com.cydalix.directaccessmanager
             SendMessageToService("ClientDisconnecting");
             pipeConnectedToService = false;
             abortClientThread = true;
-            // Disposing the stream ends the pending read. The loop then sees abortClientThread and
-            // exits.
+            // Disposing the stream ends the pending read, or makes it fail. The loop then sees
+            // abortClientThread and exits.
             pipeClient.Dispose();
         }
     }
