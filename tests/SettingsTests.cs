@@ -191,7 +191,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void DeleteSettings_leaves_no_setting_behind()
+        public void DeleteSettings_leaves_no_setting_behind_and_keeps_another_product_under_the_vendor_key()
         {
             SetEverySetting();
             LoginSettings.DeleteSettings();
@@ -200,10 +200,22 @@ namespace Security.Tests
                 Assert.Null(key);
             }
             using (var settings = new LoginSettings()) Assert.Equal("8080", settings.RennenoPort);
+
+            var other = @"SOFTWARE\Renneno Secure\Other Product";
+            Registry.LocalMachine.CreateSubKey(other).Close();
+            try
+            {
+                LoginSettings.DeleteSettings();
+                using (var key = Registry.LocalMachine.OpenSubKey(other)) Assert.NotNull(key);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(other, false);
+            }
         }
 
         [Fact]
-        public void RegistryFolder_reads_ints_from_DWORDs_and_numeric_strings_only()
+        public void RegistryFolder_reads_ints_from_DWORDs_and_numeric_strings_only_and_DWORDs_as_strings()
         {
             using (var registry = RegistryFolder.FolderFromLocalMachine(LoginSettings.WINLOGON_KEY))
             {
@@ -214,6 +226,7 @@ namespace Security.Tests
                 Assert.Equal(42, registry.GetInt("Text", -1));
                 Assert.Equal(-1, registry.GetInt("Word", -1));
                 Assert.Equal(-1, registry.GetInt("Missing", -1));
+                Assert.Equal("7", registry.GetString("Dword"));
             }
         }
 

@@ -12,7 +12,7 @@ namespace EvlaBex
         const string DEFAULT_LOG_LOCATION = @"C:\Users\Public\Documents\AuthControlCredentialProvider";
         const string LOG_FILE_NAME = @"\CydaLixCP.";
         const string AD_HOC_LOG_FILE_NAME = @"\CydaLixCP.log";
-        int currentDay = 0;
+        DateTime currentDay;
         string logFile;
 
         public Logger(LoginSettings settings)
@@ -81,10 +81,10 @@ namespace EvlaBex
                 return logFolder + AD_HOC_LOG_FILE_NAME;
             }
             var now = DateTime.Today;
-            if (now.Day != currentDay)
+            if (now != currentDay)
             {
-                currentDay = now.Day;
-                logFile = $"{logLocation}{LOG_FILE_NAME}{now.Year:D4}{now.Month:D2}{currentDay:D2}.log";
+                currentDay = now;
+                logFile = $"{logLocation}{LOG_FILE_NAME}{now.Year:D4}{now.Month:D2}{now.Day:D2}.log";
             }
             return logFile;
 

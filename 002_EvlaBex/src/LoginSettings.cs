@@ -76,7 +76,7 @@ namespace EvlaBex
                         {
                             renneno.DeleteSubKeyTree(CRED_PROV_KEY, false);
                             renneno.Flush();
-                            deleteOuter = (renneno.ValueCount == 0);
+                            deleteOuter = (renneno.ValueCount == 0 && renneno.SubKeyCount == 0);
                         }
                     }
                     if (deleteOuter)

@@ -157,11 +157,11 @@ namespace EvlaBex
         {
             if (isTree)
             {
-                key.DeleteSubKeyTree(name, false);
+                key?.DeleteSubKeyTree(name, false);
             }
             else
             {
-                key.DeleteSubKey(name, false);
+                key?.DeleteSubKey(name, false);
             }
         }
 
@@ -188,7 +188,8 @@ namespace EvlaBex
         {
             if (key != null)
             {
-                return (string)key.GetValue(name, defVal);
+                // A DWORD reads as its number.
+                return key.GetValue(name, defVal)?.ToString();
             }
             return defVal;
         }
@@ -299,7 +300,7 @@ namespace EvlaBex
         /// <param name="value"></param>
         public void SetDefault(string value)
         {
-            key.SetValue(null, value);
+            key?.SetValue(null, value);
         }
 
         /// <summary>
@@ -308,7 +309,7 @@ namespace EvlaBex
         /// <param name="name"></param>
         public void DeleteValue(string name)
         {
-            key.DeleteValue(name, false);
+            key?.DeleteValue(name, false);
         }
         #endregion
     }
