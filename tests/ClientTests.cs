@@ -2,10 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using com.cydalix.directaccessmanager;
 using EvlaBex;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Security.Tests
@@ -17,8 +19,7 @@ namespace Security.Tests
     {
         private static readonly TimeSpan Patience = TimeSpan.FromSeconds(20);
 
-        private readonly NamedPipeServerStream server = new NamedPipeServerStream(
-            "AuthControlDirectAccessPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        private NamedPipeServerStream server = NewServer();
         private StreamReader reader;
         private StreamWriter writer;
 
@@ -28,6 +29,11 @@ namespace Security.Tests
         private static extern int dup(int fd);
         [DllImport("libc")]
         private static extern int dup2(int fd, int fd2);
+
+        private static NamedPipeServerStream NewServer()
+        {
+            return new NamedPipeServerStream("AuthControlDirectAccessPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        }
 
         public override void Dispose()
         {
@@ -58,15 +64,21 @@ namespace Security.Tests
         }
 
         /// <summary>Joined as Program joins it: a Logger from LoginSettings.</summary>
-        private void StartClient()
+        private DAMClient StartClient()
         {
             Logger logger;
             using (var settings = new LoginSettings())
             {
                 logger = new Logger(settings);
             }
-            new DAMClient(logger);
-            AcceptAnnouncedClient();
+            return new DAMClient(logger);
+        }
+
+        /// <summary>Mono raises no SessionSwitch: the client's handler is called as Windows would call it.</summary>
+        private static void Unlock(DAMClient client)
+        {
+            typeof(DAMClient).GetMethod("SystemEventsSessionSwitch", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(client, new object[] { null, new SessionSwitchEventArgs(SessionSwitchReason.SessionUnlock) });
         }
 
         [Fact]
@@ -108,6 +120,7 @@ namespace Security.Tests
         public void DirectAccessFound_asks_for_the_display_once_until_OnLAN_or_DirectAccessNotFound_and_ServiceDisconnecting_closes()
         {
             StartClient();
+            AcceptAnnouncedClient();
             Send("DirectAccessFound", "DirectAccessFound", "OnLAN", "DirectAccessFound", "DirectAccessNotFound", "DirectAccessFound", "ServiceDisconnecting");
             Assert.Equal(new[] { "DisplayDirectAccess", "DisplayDirectAccess", "DisplayDirectAccess", "ClientDisconnecting", null },
                 new[] { Read(), Read(), Read(), Read(), Read() });
@@ -124,6 +137,7 @@ namespace Security.Tests
                 {
                     dup2((int)file.SafeFileHandle.DangerousGetHandle(), 2);
                     StartClient();
+                    AcceptAnnouncedClient();
                     Send("LockWorkStation");
                     Assert.Equal("ClientDisconnecting", Read());
                     Assert.Null(Read());
@@ -139,6 +153,27 @@ namespace Security.Tests
                 dup2(standardError, 2);
                 File.Delete(captured);
             }
+        }
+
+        [Fact]
+        public void Unlock_opens_no_second_pipe_while_the_first_waits_and_reconnects_once_the_service_went_away_without_a_word()
+        {
+            server.Dispose();
+            var client = StartClient();
+            Unlock(client);
+            server = NewServer();
+            AcceptAnnouncedClient();
+            Send("DirectAccessFound");
+            Assert.Equal("DisplayDirectAccess", Read());
+
+            server.Dispose();
+            server = NewServer();
+            var connected = server.WaitForConnectionAsync();
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                Unlock(client);
+                return connected.Wait(200);
+            }, Patience), "the client did not reconnect on unlock");
         }
     }
 }

@@ -63,8 +63,8 @@ namespace com.cydalix.directaccessmanager
                     // ReadLine blocks on its own. The 100 ms pause only spaces out the loop once a
                     // line has arrived.
                     Thread.Sleep(100);
-                    // ReadLine returns null at end of stream. Null and empty lines are skipped,
-                    // and the loop then checks abortClientThread.
+                    // ReadLine returns null at end of stream. Empty lines are skipped, and the loop
+                    // then checks abortClientThread.
                     String messageFromService;
                     try
                     {
@@ -75,7 +75,16 @@ namespace com.cydalix.directaccessmanager
                     {
                         break;
                     }
-                    if (!String.IsNullOrEmpty(messageFromService))
+                    // A broken pipe is an end of stream too.
+                    catch (IOException)
+                    {
+                        messageFromService = null;
+                    }
+                    // At the end of the stream the service went away without a word: the pipe is
+                    // closed as on ServiceDisconnecting, so that an unlock opens a new one.
+                    if (messageFromService == null && !abortClientThread)
+                        ClosePipe();
+                    else if (!String.IsNullOrEmpty(messageFromService))
                         //process message from service.
                         ProcessPipeMessage(messageFromService);
                 }
@@ -223,7 +232,9 @@ namespace com.cydalix.directaccessmanager
                 case Microsoft.Win32.SessionSwitchReason.RemoteConnect:
                 case Microsoft.Win32.SessionSwitchReason.ConsoleConnect:
                     logger.LogDebug("Computer unlocked for = " + WindowsIdentity.GetCurrent().Name);
-                    if (!pipeConnectedToService)
+                    // A thread that is still alive is waiting in Connect, or has not yet ended its
+                    // loop: it keeps the pipe.
+                    if (!pipeConnectedToService && (clientThread == null || !clientThread.IsAlive))
                         OpenPipe();
                     else
                         logger.LogDebug("not opening new pipe");

@@ -87,6 +87,8 @@ namespace com.cydalix.directaccessmanager
             {
                 //keep the thread alive. 5000 seconds is almost 1.5 hours. 
                 System.Threading.Thread.Sleep(5000000);
+                // Holds the mutex for as long as the program runs.
+                GC.KeepAlive(mutex);
             }
         }
      
@@ -143,6 +145,9 @@ namespace com.cydalix.directaccessmanager
         /// </summary>
         private static bool ConsoleCtrlCheck(CtrlTypes ctrlType)
         {
+            // The handler is set before the logger and the client are made: until then there is
+            // no pipe to close.
+            if (damClient == null) return true;
             logger.LogTrace("ConsoleCtrlCheck");
             switch (ctrlType)
             {
