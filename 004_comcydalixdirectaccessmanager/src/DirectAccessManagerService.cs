@@ -25,6 +25,8 @@ namespace com.cydalix.directaccessmanager
 
 		private StreamReader reader;
 		private StreamWriter writer;
+		// The server thread, the queued-message task and the network and session events all write.
+		private readonly object writerLock = new object();
 		private PipeSecurity ps;
 
 		private bool clientConnected;
@@ -129,7 +131,15 @@ namespace com.cydalix.directaccessmanager
 				writer = new StreamWriter(pipeServer);
 
 				logger.LogTrace("Waiting for pipe connection");
-				pipeServer.WaitForConnection();
+				try
+				{
+					pipeServer.WaitForConnection();
+				}
+				// OnStop disposed the pipe under the wait.
+				catch (Exception) when (!serviceRunning)
+				{
+					break;
+				}
 
 				logger.LogDebug("Pipe Connected");
 				clientConnected = true;
@@ -139,7 +149,16 @@ namespace com.cydalix.directaccessmanager
 				do
 				{
 					Thread.Sleep(100);
-					string message = reader.ReadLine();
+					string message;
+					try
+					{
+						message = reader.ReadLine();
+					}
+					// OnStop disposed the pipe under the read.
+					catch (Exception) when (!serviceRunning)
+					{
+						break;
+					}
 					if (message == null) clientConnected = false;
 					else if (String.IsNullOrEmpty(message) == false) ProcessPipeMessage(message);
 				} while (clientConnected && serviceRunning);
@@ -151,8 +170,8 @@ namespace com.cydalix.directaccessmanager
 
 		protected override void OnStop()
 		{
-			pipeServer.Dispose();
 			serviceRunning = false;
+			pipeServer.Dispose();
 		}
 
 		private void SendMessageToDAM(string message)
@@ -160,8 +179,24 @@ namespace com.cydalix.directaccessmanager
 			logger.LogTrace("SendMessageToDAM message = " + message);
 			if (clientConnected)
 			{
-				writer.WriteLine(message);
-				writer.Flush();
+				// A client that went away breaks the pipe: the message is dropped, and the server
+				// thread's next read ends the connection.
+				try
+				{
+					lock (writerLock)
+					{
+						writer.WriteLine(message);
+						writer.Flush();
+					}
+				}
+				catch (InvalidOperationException ex)
+				{
+					logger.LogDebug(ex.Message);
+				}
+				catch (IOException ex)
+				{
+					logger.LogDebug(ex.Message);
+				}
 			}
 			else
 			{
@@ -200,8 +235,11 @@ namespace com.cydalix.directaccessmanager
 				string message = GetNextMessage();
 				if (!String.IsNullOrEmpty(message))
 				{
-					writer.WriteLine(message);
-					writer.Flush();
+					lock (writerLock)
+					{
+						writer.WriteLine(message);
+						writer.Flush();
+					}
 				}
 			}
 			logger.LogTrace("SendMessageListToDAM end");
@@ -425,6 +463,8 @@ namespace com.cydalix.directaccessmanager
 					}
 				}
 			}
+			computerSystemInstances.Dispose();
+			computerSystem.Dispose();
 			return users;
 		}
 
