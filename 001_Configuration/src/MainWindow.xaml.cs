@@ -383,7 +383,7 @@ namespace Configuration
                     sw.Write("</Secret></SASRequest>");
                 }
 
-                var response = (HttpWebResponse)wr.GetResponse();
+                using (var response = (HttpWebResponse)wr.GetResponse())
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     var str = response.GetResponseStream();
@@ -498,9 +498,9 @@ namespace Configuration
 
         private void cbAuthenticationMethod_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Called on both selection change and drop-down close; the Text may still show the old
-            // item during SelectionChanged, so the close event applies the final choice.
-            AuthenticationMethodChanged(cbAuthenticationMethod.Text);
+            // The Text may still show the old item during SelectionChanged, so the selected item's
+            // label is used; the drop-down close applies the Text, which then shows the choice.
+            AuthenticationMethodChanged((cbAuthenticationMethod.SelectedItem as ComboBoxItem)?.Content as string ?? "");
             SettingsChanged(sender, e);
         }
 
@@ -777,10 +777,12 @@ namespace Configuration
                 {
                     using (var settings = new LoginSettings())
                     {
-                        // Imported values go into the form only; nothing is stored until OK, Apply
-                        // or closing with Yes.
+                        // The import writes the values to the settings key as it reads them; the form
+                        // is then marked changed, so OK, Apply or closing with Yes also applies them
+                        // to the DirectAccess service.
                         settings.LoadFromFile(dlg.FileName);
                         Load(settings);
+                        SettingsChanged(sender, e);
                     }
                 }
                 catch (Exception ex)
