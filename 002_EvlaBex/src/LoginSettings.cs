@@ -423,15 +423,15 @@ namespace EvlaBex
 
         public string LoggingLevel
         {
-            get { return GetString("LoggingLevel", "0"); }
-            set { SetString("LoggingLevel", value); }
+            get { return GetString(LOGGING_LEVEL, "0"); }
+            set { SetString(LOGGING_LEVEL, value); }
         }
 
         private static string GetDefaultLoggingLocation()
         {
-            var myDocuments = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
-            var sb = new StringBuilder(myDocuments);
-            if (!myDocuments.EndsWith(@"\"))
+            var commonDocuments = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
+            var sb = new StringBuilder(commonDocuments);
+            if (!commonDocuments.EndsWith(@"\"))
             {
                 sb.Append(@"\");
             }
@@ -441,8 +441,8 @@ namespace EvlaBex
 
         public string LoggingLocation
         {
-            get { return GetString("LoggingLocation", GetDefaultLoggingLocation()); }
-            set { SetString("LoggingLocation", value); }
+            get { return GetString(LOGGING_LOCATION, GetDefaultLoggingLocation()); }
+            set { SetString(LOGGING_LOCATION, value); }
         }
         
         private string GetTrustedUsersAsString()
@@ -585,7 +585,7 @@ namespace EvlaBex
                 SelectedCredential = GetElementValue(settingsElem, ns, XML_CONFIG_SELECTED_CREDENTIAL, "none");
                 RemoteOnly = GetElementBool(settingsElem, ns, XML_CONFIG_REMOTE_ONLY, false);
                 PasswordCaching = GetElementBool(settingsElem, ns, XML_CONFIG_PASSWORD_CACHING, false);
-                DirectAccess = DirectAccessMode.TryParse(GetElementValue(settingsElem, ns, XML_CONFIG_DIRECT_ACCESS_MODE, "Never"), true, out DirectAccessMode mode) ? mode : 0;
+                DirectAccess = DirectAccessMode.TryParse(GetElementValue(settingsElem, ns, XML_CONFIG_DIRECT_ACCESS_MODE, "Never"), true, out DirectAccessMode mode) ? mode : DirectAccessMode.Never;
                 DirectAccessCredential = GetElementValue(settingsElem, ns, XML_CONFIG_DIRECT_ACCESS_CREDENTIAL, "requestless");
                 DirectAccessInterval = GetElementInt(settingsElem, ns, XML_CONFIG_DIRECT_ACCESS_INTERVAL, 0);
                 DirectAccessNetworkLocationServer = GetElementValue(settingsElem, ns, XML_CONFIG_DA_NLS_NAME, "");
