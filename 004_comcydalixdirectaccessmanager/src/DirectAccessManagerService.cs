@@ -70,11 +70,10 @@ namespace com.cydalix.directaccessmanager
 
 				logger.LogTrace("DirectAccessManagerService configuration started");
 
-				directAccessModeEnabled = (int)loginSettings.DirectAccess != 0;
+				directAccessModeEnabled = loginSettings.DirectAccess != LoginSettings.DirectAccessMode.Never;
 				if (loginSettings.DirectAccess == LoginSettings.DirectAccessMode.AtInterval)
 				{
-					int interval = loginSettings.DirectAccessInterval;
-					directAccessLoginInterval = interval;
+					directAccessLoginInterval = loginSettings.DirectAccessInterval;
 				}
 				else
 				{
@@ -526,8 +525,7 @@ namespace com.cydalix.directaccessmanager
 			Directory.CreateDirectory(builder.ToString());
 			builder.Append("\\DirectAccess");
 			Directory.CreateDirectory(builder.ToString());
-			string f = builder.ToString();
-			logger.LogDebug("Created cache folder: " + f);
+			logger.LogDebug("Created cache folder: " + builder);
 			return builder;
 		}
 
@@ -554,9 +552,7 @@ namespace com.cydalix.directaccessmanager
 				using (BinaryReader reader = new BinaryReader(stream))
 				{
 					long javaTime = reader.ReadInt64();
-					var baseDate = new DateTime(1970, 1, 1);
-					baseDate = baseDate.AddSeconds(javaTime);
-					return baseDate;
+					return new DateTime(1970, 1, 1).AddSeconds(javaTime);
 				}
 			}
 		}
