@@ -105,7 +105,7 @@ namespace com.cydalix.directaccessmanager
             if (lengthNeeded > short.MaxValue)
                 throw new Win32Exception(); //It's a long, but no way it's actually legal to be that big
             else
-                if (!GetKernelObjectSecurity(processHandle, DACL_SECURITY_INFORMATION, dacl = new Byte[(int)lengthNeeded], lengthNeeded, out lengthNeeded))
+                if (!GetKernelObjectSecurity(processHandle, DACL_SECURITY_INFORMATION, dacl = new Byte[lengthNeeded], lengthNeeded, out lengthNeeded))
                 throw new Win32Exception();
             return new RawSecurityDescriptor(dacl, 0);
         }
