@@ -139,8 +139,7 @@ namespace Configuration
             cbSwivelAcceptSelfSignedCerts.IsChecked = settings.RennenoAllowSelfCert;
             txtOneTouchTimeout.Text = settings.OneTouchTimeout;
             
-            string credential = settings.SelectedCredential;
-            switch (credential)
+            switch (settings.SelectedCredential)
             {
                 case "pinpad":
                     // A stored PINpad choice shows as None on old systems, matching Save, which
@@ -167,8 +166,7 @@ namespace Configuration
                     break;
             }
 
-            string biometricRead = settings.BiometricRead;
-            switch (biometricRead)
+            switch (settings.BiometricRead)
             {
                 case "native":
                     cbBiometricRead.Text = isOldOs ? "None" : "Native";
@@ -361,10 +359,10 @@ namespace Configuration
                 // none ticked the system default applies.
                 SecurityProtocolType prots = SecurityProtocolType.SystemDefault;
                 // Uses the protocol field, which follows the boxes only once loading is done.
-                if (((int)protocol & (int)SecureProtocol.SSL3) > 0) prots |= SecurityProtocolType.Ssl3;
-                if (((int)protocol & (int)SecureProtocol.TLS1) > 0) prots |= SecurityProtocolType.Tls;
-                if (((int)protocol & (int)SecureProtocol.TLS11) > 0) prots |= SecurityProtocolType.Tls11;
-                if (((int)protocol & (int)SecureProtocol.TLS12) > 0) prots |= SecurityProtocolType.Tls12;
+                if ((protocol & SecureProtocol.SSL3) != 0) prots |= SecurityProtocolType.Ssl3;
+                if ((protocol & SecureProtocol.TLS1) != 0) prots |= SecurityProtocolType.Tls;
+                if ((protocol & SecureProtocol.TLS11) != 0) prots |= SecurityProtocolType.Tls11;
+                if ((protocol & SecureProtocol.TLS12) != 0) prots |= SecurityProtocolType.Tls12;
 
                 ServicePointManager.SecurityProtocol = prots;
 
@@ -437,8 +435,7 @@ namespace Configuration
                 else {
                     // HttpWebRequest throws WebException for most error statuses, so these
                     // messages cover only non-OK codes it returns normally.
-                    var status = response.StatusCode;
-                    if (status == HttpStatusCode.NotFound)
+                    if (response.StatusCode == HttpStatusCode.NotFound)
                     {
                         message = "The context \"" + txtSwivelContext.Text + "\" cannot be found";
                     }
@@ -551,11 +548,11 @@ namespace Configuration
             // self-signed acceptance and disables both.
             if (cbSwivelSSL.IsChecked.Value) {
                 cbSwivelAcceptSelfSignedCerts.IsEnabled = true;
-                gbSecurityProrocal.IsEnabled = true;
+                gbSecurityProtocol.IsEnabled = true;
             } else {
                 cbSwivelAcceptSelfSignedCerts.IsChecked = false;
                 cbSwivelAcceptSelfSignedCerts.IsEnabled = false;
-                gbSecurityProrocal.IsEnabled = false;
+                gbSecurityProtocol.IsEnabled = false;
             }
             SettingsChanged(sender, e);
         }
@@ -617,8 +614,7 @@ namespace Configuration
 
                 // Maps each label back to the stored key that Load reads; any unmatched text is
                 // saved as "none".
-                string selectedCredential = cbAuthenticationMethod.Text;
-                switch (selectedCredential)
+                switch (cbAuthenticationMethod.Text)
                 {
                     case "PINpad":
                         settings.SelectedCredential = isOldOs ? "none" : "pinpad";
@@ -643,8 +639,7 @@ namespace Configuration
                         break;
                 }
 
-                string biometricRead = cbBiometricRead.Text;
-                switch (biometricRead)
+                switch (cbBiometricRead.Text)
                 {
                     case "Native":
                         // Native is saved as "none" on old systems, matching how Load shows it.
@@ -672,8 +667,7 @@ namespace Configuration
                 settings.CheckNetworkChanged = cbCheckNetworkChanged.IsChecked.Value;
                 if (IsDirectAccessServiceInstalled)
                 {
-                    var daType = cbDirectAccessAuthenticationMethod.Text;
-                    switch (daType)
+                    switch (cbDirectAccessAuthenticationMethod.Text)
                     {
                         case "Other Two Factor":
                             settings.DirectAccessCredential = "requestless";
@@ -685,10 +679,9 @@ namespace Configuration
                             settings.DirectAccessCredential = "push";
                             break;
                     }
-                    var daMode = cbAlwaysUseDA.SelectedIndex;
                     // Index 2, and any other index such as -1 with no selection, is saved as
                     // AtInterval.
-                    switch (daMode)
+                    switch (cbAlwaysUseDA.SelectedIndex)
                     {
                         case 0:
                             settings.DirectAccess = LoginSettings.DirectAccessMode.Never;

@@ -34,7 +34,7 @@ namespace Configuration
         {
             if ("System.Windows.Input.KeyEventArgs".Equals(e.ToString()))
             {
-                if (((KeyEventArgs)(object)e).Key == Key.Return)
+                if (((KeyEventArgs)e).Key == Key.Return)
                 {
                     callTrustedUsersEditor();
                 }
